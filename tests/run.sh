@@ -52,6 +52,10 @@ fresh;mkdir -p $HOME/.user32;sleep 60 & s=$!;echo $s >"$win";SECONDS=0;boxed --u
 check "an app that does not end in time ends in the failure box" '[ $boxes = x ]&&[ ! -e $share ]&&[ $SECONDS -ge 15 ]'
 fresh;mkdir -p $share;touch $share/releases;boxed
 check "an unpack that fails ends in the failure box" '[ $boxes = x ]&&[ ! -e "$win" ]'
+fresh;python3 -c "import sys,zipfile;zipfile.ZipFile(sys.argv[1],'w').writestr('../outside','x')" $HOME/slip.zip
+dotnet build src -nologo -v q -p:Payload=$HOME/slip.zip -p:IntermediateOutputPath=$HOME/obj/ -o $HOME/slip >/dev/null
+exe=$HOME/slip/Launcher.exe boxed
+check "a zip entry that would land outside the release folder ends in the failure box" '[ $boxes = x ]&&[ -z "$(ls $share/releases)" ]'
 end
 echo "$pass passed, $fail failed"
 [ $fail = 0 ]
