@@ -11,7 +11,7 @@ fresh(){
     boxes= ;export HOME=$(mktemp -d);Xvfb -displayfd 3 3>"$HOME/display" 2>/dev/null & xvfb=$!
     until [ -s "$HOME/display" ];do sleep 0.1;done;export DISPLAY=:$(cat "$HOME/display")
     share=$HOME/.local/share/Taply old="$HOME/.config/UniKeyAnh/Templates" store=$HOME/.config/Taply/Templates
-    win="$HOME/.user32/UniKey MainWnd" release=$HOME/.local/share/Taply/releases/$id/Taply-Windows
+    win="$HOME/.user32/UniKey MainWnd" release=$share/releases/$id/Taply-Windows
 }
 launch(){ MONO_IOMAP=all timeout 60 mono "$exe" "$@" >>"$HOME/out" 2>&1;}
 # The process id of the app whose window is open, once it is not $1.
